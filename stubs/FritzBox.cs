@@ -72,7 +72,7 @@ class FritzBox {
                 rs.StatusCode = 401; body = "<html><body>401 Unauthorized</body></html>";
                 rs.AddHeader("WWW-Authenticate", "Digest realm=\"" + Realm + "\", nonce=\"" + nonce + "\", algorithm=MD5, qop=\"auth\"");
             } else {
-                if (code != null) { rs.StatusCode = 500; result = null; }
+                if (code != null) rs.StatusCode = 500;
                 body = "<?xml version=\"1.0\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>" + (code == null
                     ? "<u:" + action + "Response xmlns:u=\"" + svc + "\">" + result + "</u:" + action + "Response>"
                     : "<s:Fault><faultcode>s:Client</faultcode><faultstring>UPnPError</faultstring><detail><UPnPError xmlns=\"urn:dslforum-org:control-1-0\">" +
