@@ -1,12 +1,6 @@
-using System;
-using System.Windows.Forms;
-
 class Check
 {
     public string Group, Name, Info, Hint; //Gruppe der Prüfung
     public int State;
     public bool Pro; // Ist Check erst für Pro Version
-    public Check()
-    {
-    }
 }
