@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -28,10 +27,10 @@ static class Program {
             return 0;
         }
         if (args.Length >= 4 && args[0] == "/console") {
-            string h = args[1]; int po = 49000;
-            Match p = Regex.Match(h, @"^(.*):(\d+)$");
-            if (p.Success) { h = p.Groups[1].Value; po = int.Parse(p.Groups[2].Value); }
-            var c = new Checker { Host = h, Port = po, User = args[2], Pw = args[3], CmPort = CmPort };
+            string h = args[1]; int port = 49000;
+            Match m = Regex.Match(h, @"^(.*):(\d+)$");
+            if (m.Success) { h = m.Groups[1].Value; port = int.Parse(m.Groups[2].Value); }
+            var c = new Checker { Host = h, Port = port, User = args[2], Pw = args[3], CmPort = CmPort };
             c.Run();
             Console.OutputEncoding = Encoding.UTF8;
             Console.WriteLine(c.Report());
@@ -127,8 +126,8 @@ class MainForm : Form {
         var bClose = new Button { Text = "Schließen", Width = 110, Height = 32, Top = 10,
             Anchor = AnchorStyles.Top | AnchorStyles.Right }; bClose.Left = foot.Width - 130;
         bClose.Click += (s, e) => Close();
-        var bh = new Button { Text = "Info", Width = 70, Height = 32, Top = 10, Left = 380 };
-        bh.Click += (s, e) => MessageBox.Show(
+        var bInfo = new Button { Text = "Info", Width = 70, Height = 32, Top = 10, Left = 380 };
+        bInfo.Click += (s, e) => MessageBox.Show(
             "FonBook Systemcheck " + Application.ProductVersion + "\n\n" +
             "DaldeTia – Michael Jalnoza\n" +
                 "Inhaber · Fachinformatiker für Systemintegration & Fotograf\n" +
@@ -138,7 +137,7 @@ class MainForm : Form {
             "Das Programm installiert nichts, verändert nichts und speichert keine Zugangsdaten.\n\n" +
             "FonBook ist kein Produkt der AVM GmbH. FRITZ! und FRITZ!Box sind Marken der AVM GmbH.",
             "Info – FonBook Systemcheck", MessageBoxButtons.OK, MessageBoxIcon.Information);
-        foot.Controls.Add(bSave); foot.Controls.Add(bDl); foot.Controls.Add(bh); foot.Controls.Add(bClose);
+        foot.Controls.Add(bSave); foot.Controls.Add(bDl); foot.Controls.Add(bInfo); foot.Controls.Add(bClose);
         foot.Resize += delegate { bClose.Left = foot.Width - 130; };
 
         // Ergebnis
@@ -161,7 +160,7 @@ class MainForm : Form {
         lSearch.Enabled = false; bRun.Enabled = false;
         tHost.Items.Clear(); tHost.Text = "";
         lFind.ForeColor = Gray; lFind.Text = "Suche FRITZ!Box im Netzwerk …";
-        System.Threading.ThreadPool.QueueUserWorkItem(delegate(object _) {
+        ThreadPool.QueueUserWorkItem(delegate(object _) {
             List<Checker.FoundBox> found;
             try {
                 found = Checker.Discover(delegate(string m) {
@@ -204,12 +203,11 @@ class MainForm : Form {
     }
 
     void RunCheck() {
-        string h; int port;
         var picked = tHost.SelectedItem as Checker.FoundBox;
-        h = (picked != null && tHost.Text == picked.ToString()) ? picked.HostPort : tHost.Text.Trim();
+        string h = (picked != null && tHost.Text == picked.ToString()) ? picked.HostPort : tHost.Text.Trim();
         if (h == "") { MessageBox.Show("Bitte eine FRITZ!Box auswählen oder ihre IP-Adresse eintragen.", "FonBook Systemcheck"); tHost.Focus(); return; }
         h = Regex.Replace(h, @"^https?://", "").TrimEnd('/');
-        port = 49000;
+        int port = 49000;
         Match m = Regex.Match(h, @"^(.*):(\d+)$");
         if (m.Success) { h = m.Groups[1].Value; port = int.Parse(m.Groups[2].Value); }
         if (tUser.Text.Trim() == "") { MessageBox.Show("Bitte den FRITZ!Box-Benutzer eintragen.", "FonBook Systemcheck"); tUser.Focus(); return; }
@@ -217,7 +215,7 @@ class MainForm : Form {
         rt.Clear(); lastGroup = ""; lSum.Text = "Prüfe …"; lSum.ForeColor = Gray;
         bRun.Enabled = false; bSave.Enabled = false;
         ck.OnCheck = delegate(Check c) { BeginInvoke(new Action(delegate { Show(c); })); };
-        System.Threading.ThreadPool.QueueUserWorkItem(delegate(object _) {
+        ThreadPool.QueueUserWorkItem(delegate(object _) {
             try { ck.Run(); }
             catch (Exception ex) { BeginInvoke(new Action(delegate { Write("Unerwarteter Fehler: " + ex.Message + "\n", Red, false, 10f); })); }
             BeginInvoke(new Action(delegate {
